@@ -568,9 +568,8 @@ namespace EvroTro
 
         private void ForceClose()
         {
-            // _cancelling is cleared before Close. This is safe here only because OnFormClosing
-            // checks it together with the Installing page.
-            _cancelling = false;
+            // _cancelling stays set, so OnFormClosing lets this close through instead of asking
+            // again while the page is still Installing.
             ExitCode = 1;
             Close();
         }
@@ -684,6 +683,9 @@ namespace EvroTro
             // A cancel wins over the result: even a successful install closes the window with exit
             // code 1.
             if (_cancelling) { ForceClose(); return; }
+            // The install has ended, so closing the window (a silent run does so now) no longer
+            // asks first.
+            _page = ok ? Page.Done : Page.Location;
             if (!ok)
             {
                 ExitCode = 1;
