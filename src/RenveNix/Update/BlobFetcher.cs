@@ -103,10 +103,14 @@ namespace RenveNix.Update
         // deleted so the next source can be tried.
         private static bool Accept(string tmp, string dest, string sha256)
         {
-            if (!HashMatches(tmp, sha256)) { File.Delete(tmp); return false; }
-            if (File.Exists(dest)) File.Delete(dest);
-            File.Move(tmp, dest);
-            return true;
+            try
+            {
+                if (!HashMatches(tmp, sha256)) { File.Delete(tmp); return false; }
+                if (File.Exists(dest)) File.Delete(dest);
+                File.Move(tmp, dest);
+                return true;
+            }
+            catch { return false; }
         }
 
         private static bool HashMatches(string path, string sha256)
