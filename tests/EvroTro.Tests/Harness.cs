@@ -69,15 +69,13 @@ namespace EvroTro.Tests
         // Every form runs on this one STA thread: Mono posts a form's async continuations to the
         // thread that made its first window, so the forms of later tests must share that thread.
         private static readonly BlockingCollection<Action> UiJobs = new BlockingCollection<Action>();
-        private static readonly Thread UiThread = StartUiThread();
 
-        private static Thread StartUiThread()
+        static Harness()
         {
             Thread t = new Thread(delegate () { foreach (Action job in UiJobs.GetConsumingEnumerable()) job(); });
             t.SetApartmentState(ApartmentState.STA);
             t.IsBackground = true;
             t.Start();
-            return t;
         }
 
         // Makes a SetupForm as Program does and runs it with Application.Run until it closes. A
