@@ -398,6 +398,8 @@ namespace EvroTro
         {
             TableLayoutPanel t = Stack();
             t.Dock = DockStyle.Top;
+            // Scrolls when its content is taller than the body, so the shortcut box stays reachable.
+            t.AutoScroll = true;
             t.Controls.Add(Head("Options"));
             t.Controls.Add(Para("RenveNix DJ will be installed in this folder."));
 

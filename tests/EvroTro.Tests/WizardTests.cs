@@ -28,6 +28,11 @@ namespace EvroTro.Tests
                 Assert.Equal("Location", Harness.Get<object>(f, "_page").ToString());
                 Assert.Equal(dir, Harness.Get<TextBox>(f, "_dir").Text);
                 Assert.StartsWith("Space required:     calculating...", Harness.Get<Label>(f, "_spaceInfo").Text);
+                // The page scrolls, so the shortcut box below its first screen can be reached.
+                CheckBox desktop = Harness.Get<CheckBox>(f, "_desktopIcon");
+                Panel body = Harness.Get<Panel>(f, "_body");
+                ((ScrollableControl)desktop.Parent).ScrollControlIntoView(desktop);
+                Assert.True(body.ClientRectangle.Contains(body.RectangleToClient(desktop.RectangleToScreen(desktop.ClientRectangle))));
                 back.PerformClick();
                 Assert.Equal("Licence", Harness.Get<object>(f, "_page").ToString());
                 f.Close();
