@@ -55,11 +55,17 @@ namespace EvroTro
         {
             string file = new AssemblyName(e.Name).Name + ".dll";
             Assembly self = Assembly.GetExecutingAssembly();
-            foreach (string resource in self.GetManifestResourceNames())
+            string[] names = self.GetManifestResourceNames();
+            // Only a whole file name counts (Bar.dll is not the tail of FooBar.dll). Where several
+            // names end in it, as X.Bar.dll and X.Foo.Bar.dll do, the shortest is Bar's own.
+            Predicate<string> holds = delegate (string r)
             {
-                // Any resource ending in the requested file name is taken, and the first match in
-                // enumeration order wins.
-                if (!resource.EndsWith(file, StringComparison.OrdinalIgnoreCase)) continue;
+                return r.EndsWith(file, StringComparison.OrdinalIgnoreCase)
+                    && (r.Length == file.Length || r[r.Length - file.Length - 1] == '.');
+            };
+            foreach (string resource in names)
+            {
+                if (!holds(resource) || Array.Exists(names, delegate (string r) { return r.Length < resource.Length && holds(r); })) continue;
                 using (Stream stream = self.GetManifestResourceStream(resource))
                 {
                     if (stream == null) return null;

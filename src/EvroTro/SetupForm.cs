@@ -813,7 +813,7 @@ namespace EvroTro
                     if (_cts.IsCancellationRequested) { _error = null; return false; }
                     if (up.ExitCode != 0) { _error = "The installation did not complete successfully."; return false; }
                 }
-                finally { _child = null; }
+                finally { _child = null; up.Dispose(); }
                 return true;
             }
             catch (Exception ex)
