@@ -134,7 +134,7 @@ namespace EvroTro
 
             _body.Dock = DockStyle.Fill;
             _body.BackColor = Theme.Window;
-            _body.Padding = new Padding(34, 26, 34, 12);
+            _body.Padding = new Padding(Theme.Pad, Theme.GapWide, Theme.Pad, Theme.Gap);
             Controls.Add(_body);
             Controls.Add(BuildFooter());
             Controls.Add(BuildHeader());
@@ -227,8 +227,8 @@ namespace EvroTro
 
         private Control BuildHeader()
         {
-            Panel top = new Panel { Dock = DockStyle.Top, Height = 108, BackColor = Theme.Panel,
-                Padding = new Padding(34, 0, 34, 0) };
+            Panel top = new Panel { Dock = DockStyle.Top, Height = Theme.HeaderH, BackColor = Theme.Panel,
+                Padding = new Padding(Theme.Pad, 0, Theme.Pad, 0) };
             top.Paint += delegate (object s, PaintEventArgs e)
             {
                 using (Pen p = new Pen(Theme.Gold))
@@ -278,11 +278,11 @@ namespace EvroTro
 
         private Control BuildFooter()
         {
-            Panel bottom = new Panel { Dock = DockStyle.Bottom, Height = 74, BackColor = Theme.Window,
-                Padding = new Padding(34, 12, 34, 12) };
+            Panel bottom = new Panel { Dock = DockStyle.Bottom, Height = Theme.FooterH, BackColor = Theme.Window,
+                Padding = new Padding(Theme.Pad, Theme.Gap, Theme.Pad, Theme.Gap) };
             bottom.Paint += delegate (object s, PaintEventArgs e)
             {
-                using (Pen p = new Pen(Theme.Border)) e.Graphics.DrawLine(p, 34, 0, bottom.Width - 34, 0);
+                using (Pen p = new Pen(Theme.Border)) e.Graphics.DrawLine(p, Theme.Pad, 0, bottom.Width - Theme.Pad, 0);
             };
             _back = Theme.MakeButton("Back", false); _next = Theme.MakeButton("Next", true); _cancel = Theme.MakeButton("Cancel", false);
             _back.Click += delegate { GoBack(); };
@@ -294,9 +294,9 @@ namespace EvroTro
                 WrapContents = false, BackColor = Color.Transparent, Padding = new Padding(0)
             };
             // Gap between the footer buttons.
-            _cancel.Margin = new Padding(12, 0, 0, 0);
-            _next.Margin = new Padding(12, 0, 0, 0);
-            _back.Margin = new Padding(12, 0, 0, 0);
+            _cancel.Margin = new Padding(Theme.Gap, 0, 0, 0);
+            _next.Margin = new Padding(Theme.Gap, 0, 0, 0);
+            _back.Margin = new Padding(Theme.Gap, 0, 0, 0);
             buttons.Controls.Add(_cancel);
             buttons.Controls.Add(_next);
             buttons.Controls.Add(_back);
@@ -322,7 +322,7 @@ namespace EvroTro
             l.ForeColor = colour ?? Theme.Muted;
             l.AutoSize = true;
             l.BackColor = Color.Transparent;
-            l.Margin = new Padding(0, 0, 0, 12);
+            l.Margin = new Padding(0, 0, 0, Theme.Gap);
             _wrap.Add(l);
             return l;
         }
@@ -330,7 +330,7 @@ namespace EvroTro
         private static CheckBox Check(string text, bool chk = false)
         {
             CheckBox c = Theme.MakeCheck(text, chk);
-            c.Margin = new Padding(0, 12, 0, 0);
+            c.Margin = new Padding(0, Theme.Gap, 0, 0);
             return c;
         }
 
@@ -351,13 +351,13 @@ namespace EvroTro
             Label head = new Label
             {
                 Text = "Let's get started", Font = Theme.H1, ForeColor = Theme.Text,
-                AutoSize = true, BackColor = Color.Transparent, Margin = new Padding(0, 0, 0, 12)
+                AutoSize = true, BackColor = Color.Transparent, Margin = new Padding(0, 0, 0, Theme.Gap)
             };
             t.Controls.Add(head);
             Label kind = new Label
             {
                 Text = KindLine, Font = Theme.Body, ForeColor = Theme.Gold,
-                AutoSize = true, BackColor = Color.Transparent, Margin = new Padding(0, 0, 0, 12)
+                AutoSize = true, BackColor = Color.Transparent, Margin = new Padding(0, 0, 0, Theme.Gap)
             };
             _wrap.Add(kind);
             t.Controls.Add(kind);
@@ -380,7 +380,7 @@ namespace EvroTro
                 Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical,
                 BackColor = Theme.Panel, ForeColor = Color.FromArgb(212, 212, 212),
                 BorderStyle = BorderStyle.FixedSingle, Font = Theme.Body, WordWrap = true,
-                Dock = DockStyle.Fill, Margin = new Padding(0, 12, 0, 0), TabStop = true,
+                Dock = DockStyle.Fill, Margin = new Padding(0, Theme.Gap, 0, 0), TabStop = true,
                 Text = LicenceText.Replace("\r\n", "\n").Replace("\n", "\r\n")
             };
             // The caret is kept at the start so the terms open at the top, both initially and
@@ -405,7 +405,7 @@ namespace EvroTro
 
             TableLayoutPanel row = new TableLayoutPanel { ColumnCount = 2, RowCount = 1,
                 AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Dock = DockStyle.Fill,
-                BackColor = Color.Transparent, Margin = new Padding(0, 12, 0, 12) };
+                BackColor = Color.Transparent, Margin = new Padding(0, Theme.Gap, 0, Theme.Gap) };
             row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
             row.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             _dir = new TextBox
@@ -413,7 +413,7 @@ namespace EvroTro
                 Text = _dirOverride ?? ExistingInstall() ?? UpdatePaths.DefaultInstallRoot,
                 BackColor = Theme.Panel, ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle,
                 Font = Theme.Body, Dock = DockStyle.Fill,
-                Margin = new Padding(0, 3, 12, 0)
+                Margin = new Padding(0, 3, Theme.Gap, 0)
             };
             _dir.TextChanged += delegate { UpdateSpaceInfo(); };
             Button browse = Theme.MakeButton("Browse...", false);
@@ -424,7 +424,7 @@ namespace EvroTro
             t.Controls.Add(row);
 
             _spaceInfo = Para("", Theme.Muted);
-            _spaceInfo.Margin = new Padding(0, 0, 0, 26);
+            _spaceInfo.Margin = new Padding(0, 0, 0, Theme.GapWide);
             t.Controls.Add(_spaceInfo);
 
             Label shortcuts = Para("Shortcuts", Theme.Gold);
@@ -432,7 +432,7 @@ namespace EvroTro
             t.Controls.Add(shortcuts);
             t.Controls.Add(Para("A Start menu folder named RenveNix DJ is created, with RenveNix DJ, LiveShow Pro, Photo Editor, Event Book, and Video Editor."));
             _desktopIcon = Check("Also create a desktop shortcut", true);
-            _desktopIcon.Margin = new Padding(0, 0, 0, 26);
+            _desktopIcon.Margin = new Padding(0, 0, 0, Theme.GapWide);
             t.Controls.Add(_desktopIcon);
 
             Label note = Para("RenveNix DJ keeps its library, settings and reports in this folder too, and an uninstall never removes them. Windows may ask for permission the first time the folder is created.",
@@ -458,7 +458,7 @@ namespace EvroTro
             _bar = new ProgressBar
             {
                 Style = ProgressBarStyle.Marquee, MarqueeAnimationSpeed = 30,
-                Height = 20, Dock = DockStyle.Fill, Margin = new Padding(0, 12, 0, 12)
+                Height = 20, Dock = DockStyle.Fill, Margin = new Padding(0, Theme.Gap, 0, Theme.Gap)
             };
             t.Controls.Add(_bar);
             _installDetail = Para("Starting...");
@@ -474,7 +474,7 @@ namespace EvroTro
             TableLayoutPanel t = Stack();
             t.Anchor = AnchorStyles.Left | AnchorStyles.Right;
             t.Controls.Add(new Label { Text = "All done", Font = Theme.H1, ForeColor = Theme.Text,
-                AutoSize = true, BackColor = Color.Transparent, Margin = new Padding(0, 0, 0, 12) });
+                AutoSize = true, BackColor = Color.Transparent, Margin = new Padding(0, 0, 0, Theme.Gap) });
             t.Controls.Add(Para("Installed. Start menu folder RenveNix DJ has RenveNix DJ, LiveShow Pro, Photo Editor, Event Book, and Video Editor."));
             _launch = Check("Launch RenveNix DJ now", true);
             t.Controls.Add(_launch);
