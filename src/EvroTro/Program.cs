@@ -1,5 +1,4 @@
 using System;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;

@@ -52,12 +52,9 @@ namespace EvroTro
         private Label _spaceInfo, _installDetail, _installHead;
         private ProgressBar _bar;
         private Page _page;
-        private readonly System.Collections.Generic.Dictionary<Page, Control> _pages =
-            new System.Collections.Generic.Dictionary<Page, Control>();
-        private readonly System.Collections.Generic.List<Label> _wrap =
-            new System.Collections.Generic.List<Label>();
-        private readonly System.Collections.Generic.List<PictureBox> _art =
-            new System.Collections.Generic.List<PictureBox>();
+        private readonly Dictionary<Page, Control> _pages = new Dictionary<Page, Control>();
+        private readonly List<Label> _wrap = new List<Label>();
+        private readonly List<PictureBox> _art = new List<PictureBox>();
         private readonly CancellationTokenSource _cts = new CancellationTokenSource();
 
         private UpdateManifest _manifest;
@@ -243,8 +240,8 @@ namespace EvroTro
             strip.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
             int textH;
             using (Graphics metricG = CreateGraphics())
-                textH = (int)Math.Ceiling((double)(metricG.MeasureString("RenveNix DJ", Theme.H1).Height
-                    + metricG.MeasureString("mixstudio.example", Theme.Body).Height)) + 4;
+                textH = (int)Math.Ceiling(metricG.MeasureString("RenveNix DJ", Theme.H1).Height
+                    + metricG.MeasureString("mixstudio.example", Theme.Body).Height) + 4;
             // The logo matches the height of the two title lines, but is never smaller than 28px.
             int brandSz = Math.Max(28, textH);
             PictureBox brand = new PictureBox

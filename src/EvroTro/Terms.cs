@@ -1,7 +1,4 @@
-using System.IO.Compression;
-using System.Windows.Forms;
-
-namespace EvroTro 
+namespace EvroTro
 {
     /// <summary>
     /// Holds the agreement text and nothing else. Every edit to the wording is a code change that
