@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
@@ -54,17 +55,13 @@ namespace EvroTro
         {
             string file = new AssemblyName(e.Name).Name + ".dll";
             Assembly self = Assembly.GetExecutingAssembly();
-            string[] names = self.GetManifestResourceNames();
-            // Only a whole file name counts (Bar.dll is not the tail of FooBar.dll). Where several
-            // names end in it, as X.Bar.dll and X.Foo.Bar.dll do, the shortest is Bar's own.
-            Predicate<string> holds = delegate (string r)
+            // Names are tried shortest first: where several end in the file name, as X.Bar.dll and
+            // X.Foo.Bar.dll do, the shortest is Bar's own.
+            foreach (string resource in self.GetManifestResourceNames().OrderBy(delegate (string r) { return r.Length; }))
             {
-                return r.EndsWith(file, StringComparison.OrdinalIgnoreCase)
-                    && (r.Length == file.Length || r[r.Length - file.Length - 1] == '.');
-            };
-            foreach (string resource in names)
-            {
-                if (!holds(resource) || Array.Exists(names, delegate (string r) { return r.Length < resource.Length && holds(r); })) continue;
+                // Only a whole file name counts (Bar.dll is not the tail of FooBar.dll).
+                if (!resource.EndsWith(file, StringComparison.OrdinalIgnoreCase)
+                    || (resource.Length > file.Length && resource[resource.Length - file.Length - 1] != '.')) continue;
                 using (Stream stream = self.GetManifestResourceStream(resource))
                 {
                     if (stream == null) return null;
